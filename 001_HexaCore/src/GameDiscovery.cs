@@ -1,7 +1,5 @@
 using System.Diagnostics;
 namespace Hexa.Core;
-public sealed record PlatformDiscovery(string Source, string DisplayName, bool AppAvailable, string[] Roots, int GameCount, int GameProfileCount);
-public sealed record DiscoveryResult(PlatformDiscovery[] Platforms, GameInstallation[] Found, string[] Folders, string[] Warnings);
 public static class GameDiscovery
 {
     public static readonly (string Source, string Name)[] Sources =[ ("steam", "Steam"), ("epic", "Epic Games"),

@@ -42,6 +42,21 @@ public sealed class NativeOverlaySession : IAsyncDisposable
     private readonly System.Collections.Concurrent.ConcurrentQueue<(int Type, int X, int Y, int Data, int Modifiers, int Extra)> desktopInput = new();
     private bool previousVisible;
 
+    public NativeOverlaySession(Process process, string baseDirectory)
+    {
+        // The session owns its own handle to the game, because the caller disposes the one it
+        // passes in.
+        this.process = Process.GetProcessById(process.Id);
+        library = Path.Combine(baseDirectory, "Hexa.Overlay.dll");
+        // Unique per session and well under the 128 characters of each name slot.
+        var id = process.Id + "-" + Guid.NewGuid().ToString("N");
+        mappingName = @"Local\Hexa-Overlay-" + id;
+        mutexName = @"Local\Hexa-OverlayFrame-" + id;
+        mapping = MemoryMappedFile.CreateNew(mappingName, Capacity);
+        memory = mapping.CreateViewAccessor();
+        frameMutex = new Mutex(false, mutexName);
+    }
+
     public void QueueInput(int type, int x, int y, int data = 0, int modifiers = 0, int extra = 0)
     {
         // Input is accepted only while the overlay is shown. The queue is capped at 512 entries

@@ -444,7 +444,7 @@ public sealed class EngineHost : Window
     {
         // Everything is unregistered first, including the overlay id 1, so this can be called
         // after any state change and rebuilds the full set.
-        foreach (var id in keys.Keys) _ = UnregisterHotKey(hwnd, id);
+        foreach (var registered in keys.Keys) _ = UnregisterHotKey(hwnd, registered);
         keys.Clear(); _ = UnregisterHotKey(hwnd, 1);
         // Test runs never register global hotkeys.
         if (arguments.Any(a => a.EndsWith("-test"))) return;
