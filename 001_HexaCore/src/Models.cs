@@ -19,36 +19,36 @@ public sealed class Preferences
     public Dictionary<string, GamePreferences> Games { get; set; } = [];
 
     // ---- Legacy Dying Light fields, kept so an existing setup reads forward -----
-    public string? DisplayName { get; set; }
+    public string? DisplayName { get; set; } = "Jugador";
     /// <summary>
     /// These top-level fields are where the rest of the application reads the active game's state.
     /// Apply overwrites the per-game subset whenever a game's saved state is put back.
     /// </summary>
-    public string? Accent { get; set; }
-    public string? Backdrop { get; set; }
-    public double Transparency { get; set; }
-    public double FontScale { get; set; }
+    public string? Accent { get; set; } = "#8B93FF";
+    public string? Backdrop { get; set; } = "aurora";
+    public double Transparency { get; set; } = 100;
+    public double FontScale { get; set; } = 100;
     public bool ReduceMotion { get; set; }
     public bool Hotkeys { get; set; }
     public bool Sound { get; set; }
     public bool Notifications { get; set; }
     public bool Overlay { get; set; }
-    public double OverlayOpacity { get; set; }
+    public double OverlayOpacity { get; set; } = 73;
     public bool Favorite { get; set; }
     public bool Follow { get; set; }
     public bool Hidden { get; set; }
     public bool SaveMods { get; set; }
     public string? InstallPath { get; set; }
-    public string? GameSource { get; set; }
+    public string? GameSource { get; set; } = "steam";
     public string? InstallationSource { get; set; }
-    public string? TrainerChoice { get; set; }
+    public string? TrainerChoice { get; set; } = "auto";
     public bool ShowGameArtwork { get; set; } = true;
     public bool CompactMods { get; set; }
-    public string? ActivePreset { get; set; }
+    public string? ActivePreset { get; set; } = "default";
     public List<string> Pinned { get; set; } = [];
     /// <summary>customId → [keycode, ctrl, shift, alt].</summary>
     public Dictionary<string, int[]> HotkeyOverrides { get; set; } = [];
-    public List<Preset> Presets { get; set; } = [];
+    public List<Preset> Presets { get; set; } = [new("default", "Predeterminado", [])];
     public List<SessionRecord> Sessions { get; set; } = [];
     public List<Report> Reports { get; set; } = [];
     public List<LocalMap> Maps { get; set; } = [];
@@ -69,18 +69,18 @@ public sealed class GamePreferences
     public bool Hidden { get; set; }
     public bool SaveMods { get; set; }
     public string? InstallPath { get; set; }
-    public string? GameSource { get; set; }
+    public string? GameSource { get; set; } = "steam";
     public string? InstallationSource { get; set; }
-    public string? TrainerChoice { get; set; }
+    public string? TrainerChoice { get; set; } = "auto";
     public bool ShowGameArtwork { get; set; } = true;
     public bool CompactMods { get; set; }
-    public string? ActivePreset { get; set; }
+    public string? ActivePreset { get; set; } = "default";
     public List<string> Pinned { get; set; } = [];
     /// <summary>
     /// Same layout as Preferences.HotkeyOverrides: customId → [keycode, ctrl, shift, alt].
     /// </summary>
     public Dictionary<string, int[]> HotkeyOverrides { get; set; } = [];
-    public List<Preset> Presets { get; set; } = [];
+    public List<Preset> Presets { get; set; } = [new("default", "Predeterminado", [])];
     public List<SessionRecord> Sessions { get; set; } = [];
     public List<LocalMap> Maps { get; set; } = [];
 

@@ -712,7 +712,7 @@ public sealed class EngineHost : Window
     object ResetAppearance()
     {
         store.UpdatePreferences(JsonSerializer.SerializeToElement(new
-        { accent = "#8B93FF", theme = "aurora", overlayOpacity = 73, trainerOpacity = 100, reducedMotion = false },
+        { accent = "#8B93FF", backdrop = "aurora", overlayOpacity = 73, transparency = 100, reduceMotion = false },
             LocalStore.Json));
         return true;
     }
