@@ -290,8 +290,8 @@ public sealed class NativeOverlaySession : IAsyncDisposable
                 if (type == 3) buttons &= ~(data == 0 ? 1 : data == 1 ? 4 : 2);
                 // A non-zero extra marks horizontal scroll. The delta sign is inverted for both
                 // axes.
-                if (type == 4) result.Add(System.Text.Json.JsonSerializer.Serialize(new { type = "mouse", data = new { type = "mouseWheel", x = mouseX, y = mouseY, wheelDeltaX = extra != 0 ? -data : 0, wheelDeltaY = extra == 0 ? -data : 0, modifiers } }));
-                else result.Add(System.Text.Json.JsonSerializer.Serialize(new { type = "mouse", data = new { type = type == 2 ? "mousePressed" : type == 3 ? "mouseReleased" : "mouseMoved", x = mouseX, y = mouseY, button = type == 1 ? "none" : button, buttons, clickCount = type == 1 ? 0 : 1, modifiers } }));
+                if (type == 4) result.Add(System.Text.Json.JsonSerializer.Serialize(new { kind = "mouse", @event = new { type = "mouseWheel", x = mouseX, y = mouseY, deltaX = extra != 0 ? -data : 0, deltaY = extra == 0 ? -data : 0, modifiers } }));
+                else result.Add(System.Text.Json.JsonSerializer.Serialize(new { kind = "mouse", @event = new { type = type == 2 ? "mousePressed" : type == 3 ? "mouseReleased" : "mouseMoved", x = mouseX, y = mouseY, button = type == 1 ? "none" : button, buttons, clickCount = type == 1 ? 0 : 1, modifiers } }));
             }
             else if (type is 5 or 6)
             {
@@ -301,7 +301,7 @@ public sealed class NativeOverlaySession : IAsyncDisposable
             }
             else if (type == 7 && data is >= 32 and <= 0xFFFF)
             {
-                result.Add(System.Text.Json.JsonSerializer.Serialize(new { type = "text", data = ((char)data).ToString() }));
+                result.Add(System.Text.Json.JsonSerializer.Serialize(new { kind = "text", text = ((char)data).ToString() }));
             }
         }
         return result;
@@ -309,7 +309,7 @@ public sealed class NativeOverlaySession : IAsyncDisposable
     private static string KeyEvent(bool down, int key, int modifiers = 0)
     {
         var name = key switch { 13 => "Enter", 8 => "Backspace", 27 => "Escape", 37 => "ArrowLeft", 38 => "ArrowUp", 39 => "ArrowRight", 40 => "ArrowDown", 9 => "Tab", 46 => "Delete", _ => ((char)key).ToString() };
-        return System.Text.Json.JsonSerializer.Serialize(new { type = "key", data = new { type = down ? "rawKeyDown" : "keyUp", key, windowsVirtualKeyCode = key, modifiers = modifiers, text = name } });
+        return System.Text.Json.JsonSerializer.Serialize(new { kind = "key", @event = new { type = down ? "rawKeyDown" : "keyUp", key = name, windowsVirtualKeyCode = key, modifiers = modifiers } });
     }
     private void ReleaseInput(List<string> events)
     {
@@ -317,7 +317,7 @@ public sealed class NativeOverlaySession : IAsyncDisposable
         heldKeys.Clear();
         // Each held button gets a release event, and the final buttons mask is zero.
         foreach (var (bit, button) in new[] { (1, "left"), (2, "right"), (4, "middle") })
-            if ((buttons & bit) != 0) events.Add(System.Text.Json.JsonSerializer.Serialize(new { type = "mouse", data = new { type = "mouseReleased", x = mouseX, y = mouseY, button, buttons = 0, clickCount = 1 } }));
+            if ((buttons & bit) != 0) events.Add(System.Text.Json.JsonSerializer.Serialize(new { kind = "mouse", @event = new { type = "mouseReleased", x = mouseX, y = mouseY, button, buttons = 0, clickCount = 1 } }));
         buttons = 0;
     }
 
