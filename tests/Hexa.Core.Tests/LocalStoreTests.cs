@@ -39,7 +39,8 @@ public class LocalStoreTests
         using var temp = new Temp();
         var store = new LocalStore(temp.Root);
         store.UpdatePreferences(Patch(new { transparency = 80, backdrop = "ocean" }));
-        Assert.Equal((80d, "ocean"), (new LocalStore(temp.Root).Data.Transparency, new LocalStore(temp.Root).Data.Backdrop));
+        var reloaded = new LocalStore(temp.Root).Data;
+        Assert.Equal((80d, "ocean"), (reloaded.Transparency, reloaded.Backdrop));
         var file = Path.Combine(temp.Root, "settings.json");
         var saved = File.ReadAllText(file);
         Assert.Throws<ArgumentException>(() => store.UpdatePreferences(Patch(new { theme = "aurora" })));
