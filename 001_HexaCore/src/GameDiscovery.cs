@@ -46,9 +46,10 @@ public static class GameDiscovery
         var epic=Path.Combine(env.ProgramData,"Epic","EpicGamesLauncher","Data","Manifests"); AddRoot("epic",epic); foreach(var m in Files(epic,"*.item")) ReadEpic(m,false);
         var legendary=Path.Combine(env.ProgramData,"Epic","UnrealEngineLauncher","LauncherInstalled.dat");if(File.Exists(legendary))ReadEpic(legendary,true);
         // Registry entries are keyed "key path|value name". Grouping by the text before the last
-        // '|' gathers each key's values.
+        // '|' gathers each key's values. Steam's uninstall entries ("Steam App N") name the game's
+        // publisher, not a store, so their publisher is not read.
         foreach(var group in env.Registry.GroupBy(static pair=>pair.Key[..pair.Key.LastIndexOf('|')],StringComparer.OrdinalIgnoreCase))
-        { var values=group.ToDictionary(static v=>v.Key[(v.Key.LastIndexOf('|')+1)..],static v=>v.Value,StringComparer.OrdinalIgnoreCase); var pub=values.GetValueOrDefault("Publisher",""); var key=group.Key;
+        { var values=group.ToDictionary(static v=>v.Key[(v.Key.LastIndexOf('|')+1)..],static v=>v.Value,StringComparer.OrdinalIgnoreCase); var pub=group.Key.Contains("Steam App ",StringComparison.OrdinalIgnoreCase)?"":values.GetValueOrDefault("Publisher",""); var key=group.Key;
             var source=key.Contains("GOG.com",StringComparison.OrdinalIgnoreCase)||pub.Contains("GOG",StringComparison.OrdinalIgnoreCase)?"gog":key.Contains("Ubisoft",StringComparison.OrdinalIgnoreCase)||pub.Contains("Ubisoft",StringComparison.OrdinalIgnoreCase)?"ubisoft":key.Contains("Electronic Arts",StringComparison.OrdinalIgnoreCase)||key.Contains("Origin",StringComparison.OrdinalIgnoreCase)||pub.Contains("Electronic Arts",StringComparison.OrdinalIgnoreCase)?"ea":key.Contains("GamingServices",StringComparison.OrdinalIgnoreCase)||values.GetValueOrDefault("DisplayName","").Contains("Xbox",StringComparison.OrdinalIgnoreCase)?"xbox":key.Contains("EpicGamesLauncher",StringComparison.OrdinalIgnoreCase)?"epic":null;
             if(source is null)continue; detected.Add(source);
             // Uninstall, install, game and package keys point at a game folder, so that folder is

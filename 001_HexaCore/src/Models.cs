@@ -46,7 +46,7 @@ public sealed class Preferences
     public bool CompactMods { get; set; }
     public string? ActivePreset { get; set; } = "default";
     public List<string> Pinned { get; set; } = [];
-    /// <summary>customId → [keycode, ctrl, shift, alt].</summary>
+    /// <summary>customId → up to four virtual-key codes; 16, 17 and 18 are Shift, Ctrl and Alt.</summary>
     public Dictionary<string, int[]> HotkeyOverrides { get; set; } = [];
     public List<Preset> Presets { get; set; } = [new("default", "Predeterminado", [])];
     public List<SessionRecord> Sessions { get; set; } = [];
@@ -77,7 +77,7 @@ public sealed class GamePreferences
     public string? ActivePreset { get; set; } = "default";
     public List<string> Pinned { get; set; } = [];
     /// <summary>
-    /// Same layout as Preferences.HotkeyOverrides: customId → [keycode, ctrl, shift, alt].
+    /// Same layout as Preferences.HotkeyOverrides: customId → virtual-key codes.
     /// </summary>
     public Dictionary<string, int[]> HotkeyOverrides { get; set; } = [];
     public List<Preset> Presets { get; set; } = [new("default", "Predeterminado", [])];

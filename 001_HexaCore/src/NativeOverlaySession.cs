@@ -348,6 +348,9 @@ public sealed class NativeOverlaySession : IAsyncDisposable
         // The pump must finish before the view is disposed, because it reads and writes the
         // mapping.
         if (pump is not null) await pump;
+        // A failed stop is still reported, after everything below is released.
+        try
+        {
         if (connected && !process.HasExited)
         {
             await Task.Run(() =>
@@ -357,11 +360,15 @@ public sealed class NativeOverlaySession : IAsyncDisposable
                     throw new IOException("El overlay no confirmó su cierre.");
             });
         }
+        }
+        finally
+        {
         connected = false;
         disposed = true;
         memory.Dispose();
         mapping.Dispose();
         frameMutex.Dispose();
         process.Dispose();
+        }
     }
 }

@@ -128,7 +128,8 @@ public sealed class OwnTrainerSession : ITrainerSession, IAsyncDisposable
         if (parts.Length != 3 || parts[0] != "STATE" || parts[1] is not ("0" or "1")) throw new IOException("Estado de trainer incorrecto.");
         var changed = OverlayVisible != (parts[1] == "1");
         OverlayVisible = parts[1] == "1";
-        foreach (var item in parts[2].Split(';', StringSplitOptions.RemoveEmptyEntries))
+        // The snapshot is locked because ResetValuesAsync may clear it on another thread.
+        lock (snapshot) foreach (var item in parts[2].Split(';', StringSplitOptions.RemoveEmptyEntries))
         {
             // An unknown target throws here. So does a target that appears more than once in the
             // profile, because SingleOrDefault throws.
@@ -171,7 +172,7 @@ public sealed class OwnTrainerSession : ITrainerSession, IAsyncDisposable
     {
         if (await Exchange("RESET", token) != "OK") throw new IOException("No se pudo restablecer el trainer.");
         // The next STATE reports every value again through ValueChanged.
-        snapshot.Clear();
+        lock (snapshot) snapshot.Clear();
     }
 
     public async Task ConfigureOverlayBrowserAsync(int port, string secret, CancellationToken token = default)

@@ -22,7 +22,10 @@ public class DiscoveryTests
         {
             ProgramFiles = Path.Combine(temp.Root, "pf"), ProgramFilesX86 = Path.Combine(temp.Root, "pf86"),
             ProgramData = Path.Combine(temp.Root, "data"), LocalData = Path.Combine(temp.Root, "local"),
-            Registry = new(StringComparer.OrdinalIgnoreCase) { [@"SOFTWARE\GOG.com\Games\1207|path"] = gog }
+            // Steam's own uninstall entry names the game's publisher, here another store's name.
+            Registry = new(StringComparer.OrdinalIgnoreCase) { [@"SOFTWARE\GOG.com\Games\1207|path"] = gog,
+                [@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 239140|InstallLocation"] = steam,
+                [@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 239140|Publisher"] = "Ubisoft" }
         };
         var result = GameDiscovery.Scan(games, environment,
             [Path.Combine(temp.Root, "Mine"), Path.Combine(library, "steamapps", "common"), missing],
@@ -30,8 +33,8 @@ public class DiscoveryTests
         Assert.Equal(new[] { ("dying-light", "steam", steam), ("repo", "epic", epic), ("dying-light", "gog", gog), ("repo", "local", local), ("repo", "local", saved) }.OrderBy(i => i.Item3),
             result.Installations.Select(i => (i.GameId, i.Source, i.Path)).OrderBy(i => i.Item3));
         var platforms = result.Platforms.ToDictionary(p => p.Id);
-        Assert.Equal((1, 1, 1, 1, 0), (platforms["steam"].CompatibleGames, platforms["epic"].CompatibleGames, platforms["gog"].CompatibleGames, platforms["local"].CompatibleGames, platforms["xbox"].CompatibleGames));
-        Assert.True(platforms["steam"].Detected);
+        Assert.Equal((1, 1, 1, 1, 0, 0), (platforms["steam"].CompatibleGames, platforms["epic"].CompatibleGames, platforms["gog"].CompatibleGames, platforms["local"].CompatibleGames, platforms["xbox"].CompatibleGames, platforms["ubisoft"].CompatibleGames));
+        Assert.Equal((true, false), (platforms["steam"].Detected, platforms["ubisoft"].Detected));
         Assert.Contains("Carpeta no disponible: " + missing, result.Warnings);
     }
 }
