@@ -129,7 +129,10 @@ internal sealed class HtmlOverlayBridge : IAsyncDisposable
                     }, lifetime.Token);
                 }
             }
-            catch (Exception error) when (error is IOException or SocketException or OperationCanceledException or ObjectDisposedException) { }
+            // A bad request (size, count, length, event JSON or DevTools parameters) ends only
+            // that connection, like a transport error; the loop accepts the next client.
+            catch (Exception error) when (error is IOException or SocketException or OperationCanceledException or ObjectDisposedException
+                or InvalidDataException or JsonException or KeyNotFoundException or InvalidOperationException or ArgumentException) { }
             finally { client = null; }
         }
     }
