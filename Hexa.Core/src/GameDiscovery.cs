@@ -25,7 +25,7 @@ public static class GameDiscovery
         {
             // Without list, the whole document is one manifest. The parent of each install folder
             // becomes an Epic root: D:\Epic\Game gives D:\Epic.
-            try { var read1=Read(file); if(read1==null)return; using var doc=System.Text.Json.JsonDocument.Parse(read1); var recs=list ? doc.RootElement.GetProperty("InstallationList").EnumerateArray().ToArray() : new[]{doc.RootElement}; foreach(var r in recs) if(r.TryGetProperty("InstallLocation",out var p)){Add("epic",p.GetString());AddRoot("epic",Path.GetDirectoryName(p.GetString()));} }
+            try { var text=Read(file); if(text==null)return; using var doc=System.Text.Json.JsonDocument.Parse(text); var records=list ? doc.RootElement.GetProperty("InstallationList").EnumerateArray().ToArray() : new[]{doc.RootElement}; foreach(var r in records) if(r.TryGetProperty("InstallLocation",out var p)){Add("epic",p.GetString());AddRoot("epic",Path.GetDirectoryName(p.GetString()));} }
             catch(Exception e) when(e is System.Text.Json.JsonException or InvalidOperationException or KeyNotFoundException or ArgumentException){warnings.Add("Manifiesto no válido: "+file);}
         }
         void Walk(string source,string root)
@@ -49,8 +49,8 @@ public static class GameDiscovery
         // '|' gathers each key's values. Steam's uninstall entries ("Steam App N") name the game's
         // publisher, not a store, so their publisher is not read.
         foreach(var group in env.Registry.GroupBy(static pair=>pair.Key[..pair.Key.LastIndexOf('|')],StringComparer.OrdinalIgnoreCase))
-        { var values=group.ToDictionary(static v=>v.Key[(v.Key.LastIndexOf('|')+1)..],static v=>v.Value,StringComparer.OrdinalIgnoreCase); var pub=group.Key.Contains("Steam App ",StringComparison.OrdinalIgnoreCase)?"":values.GetValueOrDefault("Publisher",""); var key=group.Key;
-            var source=key.Contains("GOG.com",StringComparison.OrdinalIgnoreCase)||pub.Contains("GOG",StringComparison.OrdinalIgnoreCase)?"gog":key.Contains("Ubisoft",StringComparison.OrdinalIgnoreCase)||pub.Contains("Ubisoft",StringComparison.OrdinalIgnoreCase)?"ubisoft":key.Contains("Electronic Arts",StringComparison.OrdinalIgnoreCase)||key.Contains("Origin",StringComparison.OrdinalIgnoreCase)||pub.Contains("Electronic Arts",StringComparison.OrdinalIgnoreCase)?"ea":key.Contains("GamingServices",StringComparison.OrdinalIgnoreCase)||values.GetValueOrDefault("DisplayName","").Contains("Xbox",StringComparison.OrdinalIgnoreCase)?"xbox":key.Contains("EpicGamesLauncher",StringComparison.OrdinalIgnoreCase)?"epic":null;
+        { var values=group.ToDictionary(static v=>v.Key[(v.Key.LastIndexOf('|')+1)..],static v=>v.Value,StringComparer.OrdinalIgnoreCase); var publisher=group.Key.Contains("Steam App ",StringComparison.OrdinalIgnoreCase)?"":values.GetValueOrDefault("Publisher",""); var key=group.Key;
+            var source=key.Contains("GOG.com",StringComparison.OrdinalIgnoreCase)||publisher.Contains("GOG",StringComparison.OrdinalIgnoreCase)?"gog":key.Contains("Ubisoft",StringComparison.OrdinalIgnoreCase)||publisher.Contains("Ubisoft",StringComparison.OrdinalIgnoreCase)?"ubisoft":key.Contains("Electronic Arts",StringComparison.OrdinalIgnoreCase)||key.Contains("Origin",StringComparison.OrdinalIgnoreCase)||publisher.Contains("Electronic Arts",StringComparison.OrdinalIgnoreCase)?"ea":key.Contains("GamingServices",StringComparison.OrdinalIgnoreCase)||values.GetValueOrDefault("DisplayName","").Contains("Xbox",StringComparison.OrdinalIgnoreCase)?"xbox":key.Contains("EpicGamesLauncher",StringComparison.OrdinalIgnoreCase)?"epic":null;
             if(source is null)continue; detected.Add(source);
             // Uninstall, install, game and package keys point at a game folder, so that folder is
             // both checked and used as a root. Any other key names a launcher folder, so its
@@ -97,7 +97,7 @@ public static class GameLauncher
     }
     /// <summary>The game's process is ready only once it has a main window and its engine module
     /// (the game DLL or the embedded Mono runtime) is loaded.</summary>
-    public static bool IsRuntimeReady(GameProfile game,System.Diagnostics.Process process)
+    public static bool IsRuntimeReady(GameProfile game,Process process)
     {
         try
         {
@@ -114,13 +114,13 @@ public static class GameLauncher
     {
         static void Launch(GameProfile game,string source)
         {
-            var running=System.Diagnostics.Process.GetProcessesByName(game.ProcessName);
+            var running=Process.GetProcessesByName(game.ProcessName);
             var alreadyRunning=running.Length!=0; foreach(var candidate in running)candidate.Dispose();
             // Launch runs only when find returned nothing, so a process with this name must be one
             // that find does not match. Starting a second copy is refused.
             if(alreadyRunning)throw new InvalidOperationException("El juego está abierto desde otra carpeta o con otros permisos. Revisa su configuración.");
             // The handle is released at once; readiness is tracked through find.
-            using var process=System.Diagnostics.Process.Start(StartInfo(game,source));
+            using var process=Process.Start(StartInfo(game,source));
         }
         // Without mods, the game counts as ready as soon as its process is found.
         return WaitForReady(game.FindProcess,p=>!withMods||IsRuntimeReady(game,p),()=>Launch(game,source),phase,TimeSpan.FromSeconds(120),token);

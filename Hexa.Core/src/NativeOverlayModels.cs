@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.MemoryMappedFiles;
 namespace Hexa.Core;
 /// <summary>
 /// Record equality compares Pixels by array reference, not by byte contents.

@@ -309,7 +309,7 @@ public sealed class NativeOverlaySession : IAsyncDisposable
     private static string KeyEvent(bool down, int key, int modifiers = 0)
     {
         var name = key switch { 13 => "Enter", 8 => "Backspace", 27 => "Escape", 37 => "ArrowLeft", 38 => "ArrowUp", 39 => "ArrowRight", 40 => "ArrowDown", 9 => "Tab", 46 => "Delete", _ => ((char)key).ToString() };
-        return System.Text.Json.JsonSerializer.Serialize(new { kind = "key", @event = new { type = down ? "rawKeyDown" : "keyUp", key = name, windowsVirtualKeyCode = key, modifiers = modifiers } });
+        return System.Text.Json.JsonSerializer.Serialize(new { kind = "key", @event = new { type = down ? "rawKeyDown" : "keyUp", key = name, windowsVirtualKeyCode = key, modifiers } });
     }
     private void ReleaseInput(List<string> events)
     {
