@@ -168,7 +168,7 @@ public sealed class EngineHost : Window
             ProgramData = Path.Combine(store.DirectoryPath, "empty-data"),
             LocalData = Path.Combine(store.DirectoryPath, "empty-local")
         } : DiscoveryEnvironment.Capture();
-        discovery = await Task.Run(() => Hexa.Core.GameDiscovery.Scan(games, inputs,
+        discovery = await Task.Run(() => GameDiscovery.Scan(games, inputs,
             isolatedTest ? [] : folders, isolatedTest ? [] : saved));
         foreach (var profile in games)
         {
@@ -950,7 +950,7 @@ public sealed class EngineHost : Window
         playCancellation = userCancellation;
         try
         {
-            using var __ = await GameLauncher.StartOrAttach(game, store.Data.GameSource, withMods, Phase, deadline.Token);
+            using var gameProcess = await GameLauncher.StartOrAttach(game, store.Data.GameSource, withMods, Phase, deadline.Token);
             if (withMods)
             {
                 // GameNotReadyException is retried every 750 ms until connect succeeds or the

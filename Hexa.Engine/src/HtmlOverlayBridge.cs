@@ -109,7 +109,7 @@ internal sealed class HtmlOverlayBridge : IAsyncDisposable
                         var requestedHeight = reader.ReadInt32();
                         var count = reader.ReadInt32();
                         // Sizes and counts are checked before anything is allocated from them.
-                        if (requestedWidth is < 640 or > 3840 || requestedHeight is < 360 or > 2160 || count is < 0 or > 128)
+                        if (requestedWidth is < 640 or > NativeOverlaySession.MaxWidth || requestedHeight is < 360 or > NativeOverlaySession.MaxHeight || count is < 0 or > 128)
                             throw new InvalidDataException("Petición de fotograma inválida.");
                         var items = new string[count];
                         for (int i = 0; i < count; i++) { items[i] = reader.ReadString(); if (items[i].Length > 2048) throw new InvalidDataException("Evento demasiado largo."); }
@@ -124,8 +124,8 @@ internal sealed class HtmlOverlayBridge : IAsyncDisposable
                         // Wire order: pinned, requested width and height, patch origin and size,
                         // byte count, then raw Bgra32 rows. A count of 0 means nothing changed.
                         writer.Write(frame.pinned); writer.Write(request.requestedWidth); writer.Write(request.requestedHeight);
-                        writer.Write(patch.originX); writer.Write(patch.originY); writer.Write(patch.patchWidth); writer.Write(patch.patchHeight); writer.Write(patch.png.Length);
-                        writer.Write(patch.png); writer.Flush(); TransferredBytes += patch.png.Length;
+                        writer.Write(patch.originX); writer.Write(patch.originY); writer.Write(patch.patchWidth); writer.Write(patch.patchHeight); writer.Write(patch.pixels.Length);
+                        writer.Write(patch.pixels); writer.Flush(); TransferredBytes += patch.pixels.Length;
                     }, lifetime.Token);
                 }
             }
@@ -199,7 +199,7 @@ internal sealed class HtmlOverlayBridge : IAsyncDisposable
         return await Task.Run(() =>
         {
             var patch = EncodePatch(frame.png, w, h);
-            return new OverlayPixels(frame.pinned, patch.originX, patch.originY, patch.patchWidth, patch.patchHeight, patch.png);
+            return new OverlayPixels(frame.pinned, patch.originX, patch.originY, patch.patchWidth, patch.patchHeight, patch.pixels);
         });
     }
 
@@ -207,7 +207,7 @@ internal sealed class HtmlOverlayBridge : IAsyncDisposable
     /// An empty input returns an empty patch and leaves the baseline untouched. The returned bytes
     /// are raw Bgra32 rows, not PNG.
     /// </summary>
-    private (int originX, int originY, int patchWidth, int patchHeight, byte[] png) EncodePatch(byte[] png, int w, int h)
+    private (int originX, int originY, int patchWidth, int patchHeight, byte[] pixels) EncodePatch(byte[] png, int w, int h)
     {
         if (png.Length == 0) return (0, 0, 0, 0, Array.Empty<byte>());
         using var input = new MemoryStream(png, false);
@@ -261,13 +261,13 @@ internal sealed class HtmlOverlayBridge : IAsyncDisposable
         var patch = EncodePatch(changed, w, h);
         // Applies the patch to the first full frame and checks that the result equals the
         // encoder's new baseline.
-        var expected = (byte[])first.png.Clone();
+        var expected = (byte[])first.pixels.Clone();
         for (int y = 0; y < patch.patchHeight; y++)
-            Buffer.BlockCopy(patch.png, y * patch.patchWidth * 4, expected, ((patch.originY + y) * w + patch.originX) * 4, patch.patchWidth * 4);
+            Buffer.BlockCopy(patch.pixels, y * patch.patchWidth * 4, expected, ((patch.originY + y) * w + patch.originX) * 4, patch.patchWidth * 4);
         bool changedExactly = expected.AsSpan().SequenceEqual(previousPixels!);
         previousPixels = null;
-        bool passed = first.png.Length == w * h * 4 && unchanged.png.Length == 0 && patch.png.Length != 0 && patch.png.Length < first.png.Length && changedExactly;
-        return new { passed, initialBytes = first.png.Length, unchangedBytes = unchanged.png.Length, patchBytes = patch.png.Length, changedExactly };
+        bool passed = first.pixels.Length == w * h * 4 && unchanged.pixels.Length == 0 && patch.pixels.Length != 0 && patch.pixels.Length < first.pixels.Length && changedExactly;
+        return new { passed, initialBytes = first.pixels.Length, unchangedBytes = unchanged.pixels.Length, patchBytes = patch.pixels.Length, changedExactly };
     }
 
     public ValueTask DisposeAsync()
